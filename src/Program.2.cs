@@ -103,7 +103,7 @@ internal static class Program
         // An empty value is accepted here, which clears the key.
         if (cmd.TryGetValue("relay-key", out var relayKey))
         {
-            settings.RelayKey = relayKey;
+            settings.AgentToken = relayKey;
             settings.Save();
         }
 
