@@ -43,7 +43,7 @@ namespace ObvaLix
                 PeerId = s.Peer.Id,
                 PeerName = s.Assisted ? "فريق نيرا التقني" : s.Peer.Name,
                 Unattended = s.Unattended,
-                ViaServer = s.Link.RemoteAddress == "عبر خادم نيرا",
+                ViaServer = s.Link.RemoteAddress == "عبر خادم سنبلة",
             });
             Theme.BeginLayout(this);
             Text = "جلسة دعم جارية";
