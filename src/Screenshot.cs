@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -41,9 +42,24 @@ public static class Screenshot
             // The offset is the border and title size: when the client origin is 8,31 into the
             // window, the bitmap is drawn at -8,-31.
             g.DrawImage(window, -(origin.X - f.Left), -(origin.Y - f.Top));
+            // Mono's DrawToBitmap paints the control alone, without its children.
+            if (Type.GetType("Mono.Runtime") != null) DrawChildren(f, capture, Point.Empty);
         }
 
         capture.Save(path, ImageFormat.Png);
+    }
+
+    static void DrawChildren(Control parent, Bitmap b, Point origin)
+    {
+        // The last child is the one at the back, so it is painted first.
+        for (var i = parent.Controls.Count - 1; i >= 0; i--)
+        {
+            var c = parent.Controls[i];
+            if (!c.Visible || c.Width <= 0 || c.Height <= 0) continue;
+            var at = new Point(origin.X + c.Left, origin.Y + c.Top);
+            c.DrawToBitmap(b, new Rectangle(at, c.Size));
+            DrawChildren(c, b, at);
+        }
     }
 
     /// <summary>Sample a coarse grid: a real window is never uniformly one colour once its

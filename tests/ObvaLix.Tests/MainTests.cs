@@ -155,7 +155,8 @@ public class MainTests : IDisposable
         var path = Path.Combine(Path.GetTempPath(), "main-" + Guid.NewGuid().ToString("N") + ".png");
         var shot = Ui.Run(() => { var f = new MainForm(settings, path, false); f.Show(); return f; });
         Ui.WaitFor(() => shot.IsDisposed, "the screenshot window to close");
-        Assert.True(File.Exists(path));
+        // The picture holds the window's controls, not just its background: the header is there.
+        using (var picture = new System.Drawing.Bitmap(path)) Assert.Equal(Theme.GreenDark.ToArgb(), picture.GetPixel(10, 10).ToArgb());
         File.Delete(path);
     }
 }

@@ -13,6 +13,9 @@ internal static class Ui
 
     static Ui()
     {
+        // Tests block pool threads while they wait, as the program never does; the joins and
+        // connects that relay.cs starts with Task.Run must not queue behind them.
+        ThreadPool.SetMinThreads(32, 32);
         var ready = new ManualResetEventSlim();
         Control c = null;
         var thread = new Thread(() =>
