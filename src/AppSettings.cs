@@ -108,11 +108,12 @@ public class AppSettings
     /// <summary>Nine random digits, the first not zero.</summary>
     public static string NewId() => Compat.RandomInt(100_000_000, 1_000_000_000).ToString();
 
-    /// <summary>"123456789" becomes "123 456 789"; other text comes back as it is.</summary>
+    /// <summary>"123456789" becomes "123 456 789", behind a left-to-right mark so that its groups
+    /// keep their order inside right-to-left text; other text comes back as it is.</summary>
     public static string FormatId(string id)
     {
         if (id == null || id.Length != 9 || !long.TryParse(id, out _)) return id;
-        return id.Substring(0, 3) + " " + id.Substring(3, 3) + " " + id.Substring(6);
+        return "\u200E" + id.Substring(0, 3) + " " + id.Substring(3, 3) + " " + id.Substring(6);
     }
 
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";

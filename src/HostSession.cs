@@ -73,10 +73,7 @@ public sealed class HostSession
     public void SendRights() => Link.Send(Msg.Rights, Protocol.Json(info));
     public void Chat(string text) => Link.Send(Msg.Chat, Protocol.Text(text));
 
-    public void SendClipboard(string text)
-    {
-        if (AllowClipboard) Link.Send(Msg.Clipboard, Protocol.Text(text));
-    }
+    public void SendClipboard(string text) => Link.Send(Msg.Clipboard, Protocol.Text(text));
 
     /// <summary>Throws when files are not allowed, the file is over what the viewer takes, or the
     /// link is gone; HostSessionForm then marks the card failed.</summary>

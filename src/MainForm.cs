@@ -183,7 +183,14 @@ public class MainForm : Form
             relay = new RelayClient(settings, listener);
             listener.Relay = relay;
             book = new AddressBook(settings, relay) { Post = Post };
-            relay.StatusChanged += () => Post(ShowDevice);
+            relay.StatusChanged += () => Post(() =>
+            {
+                ShowDevice();
+                if (waiting == null || !relay.Online && relay.Error == null) return;
+                var cmd = waiting;
+                waiting = null;
+                HandleCommand(cmd);
+            });
             relay.HelpReceived += r => Post(() => OnHelpReceived(r));
             relay.HelpGone += (req, why) => Post(() => OnHelpGone(req, why));
             relay.HelpTaken += (req, agent) => Post(() => OnHelpTaken(req, agent));
@@ -291,22 +298,21 @@ public class MainForm : Form
         statusLabel.Text = "●  " + (
             online ? "متصل بخادم سنبلة" + (relay.AgentName != null ? "  •  موظف الدعم: " + relay.AgentName : "")
             : !settings.UseRelay ? "الاتصال بخادم سنبلة متوقف"
-            : relay?.Error ?? (relay == null || string.IsNullOrWhiteSpace(settings.RelayServer)
+            : relay?.Error ?? (string.IsNullOrWhiteSpace(settings.RelayServer)
                 ? "لم يُحدَّد عنوان خادم سنبلة" : "جارٍ الاتصال بخادم سنبلة…"));
         helpPanel.Visible = relay?.AgentName != null || requests.Items.Count > 0;
     }
 
     // ── connecting ───────────────────────────────────────────────
 
-    /// <summary>What the connect box takes: an ID (nine digits, spaces allowed, Arabic digits
-    /// too) or a LAN address, host or host:port (7070 by default). Null with the reason otherwise.</summary>
+    /// <summary>What the connect box takes: an ID (nine digits, spaces allowed) or a LAN address,
+    /// host or host:port (7070 by default). Null with the reason otherwise.</summary>
     internal static RecentEntry ParseTarget(string text, out string error)
     {
         error = null;
         var t = (text ?? "").Trim();
         if (t.Length == 0) { error = "اكتب رقم الجهاز الآخر (كما يظهر عليه) أو عنوانه أولاً."; return null; }
-        var digits = new string(t.Where(c => !char.IsWhiteSpace(c))
-            .Select(c => char.IsDigit(c) ? (char)('0' + (int)char.GetNumericValue(c)) : c).ToArray());
+        var digits = new string(t.Where(c => !char.IsWhiteSpace(c)).ToArray());
         if (digits.All(char.IsDigit))
         {
             if (digits.Length == 9) return new RecentEntry { Id = digits };
@@ -393,8 +399,8 @@ public class MainForm : Form
         ShowRecent();
     }
 
-    /// <summary>An ID or address in right-to-left text: the mark keeps its digit groups in
-    /// their order, which an RTL paragraph would reverse.</summary>
+    /// <summary>An address in right-to-left text: the mark keeps its parts in their order, which an
+    /// RTL paragraph would reverse.</summary>
     private static string Ltr(string text) => "\u200E" + text;
 
     private void ShowRecent()
@@ -404,7 +410,7 @@ public class MainForm : Form
         foreach (var r in settings.Recent.OrderByDescending(r => r.LastUsed))
             recent.Items.Add(new ListViewItem(new[]
             {
-                string.IsNullOrEmpty(r.Shown) ? "—" : r.Shown, Ltr(r.Id != "" ? AppSettings.FormatId(r.Id) : r.Host + ":" + r.Port),
+                string.IsNullOrEmpty(r.Shown) ? "—" : r.Shown, r.Id != "" ? AppSettings.FormatId(r.Id) : Ltr(r.Host + ":" + r.Port),
                 r.Customer, r.LastUsed.ToString("yyyy/MM/dd HH:mm"),
             }) { Tag = r });
         recent.EndUpdate();
@@ -434,13 +440,27 @@ public class MainForm : Form
     private void OpenHelpRequest(string customer, string message) =>
         new HelpRequestForm(settings, relay, customer ?? "", message ?? "").Show();
 
+    /// <summary>A --connect by ID that came before the relay client's first answer: the relay
+    /// must know this device first. It runs once the relay is online, or has said why not.</summary>
+    private Dictionary<string, string> waiting;
+
     public void HandleCommand(Dictionary<string, string> cmd)
     {
-        // Keys Program has already applied (profile, name, relay, relay-key, app-info, autostart,
-        // elevated-from) are passed over here.
+        // A second launch applies these to its own settings too, but this copy's are the ones it
+        // saves. Profile, autostart and elevated-from stay Program's.
+        if (cmd.TryGetValue("name", out var name) && !string.IsNullOrWhiteSpace(name)) settings.DisplayName = name;
+        if (cmd.TryGetValue("relay", out var server) && !string.IsNullOrWhiteSpace(server)) (settings.RelayServer, settings.UseRelay) = (server, true);
+        if (cmd.TryGetValue("relay-key", out var key)) settings.AgentToken = key;
+        if (cmd.TryGetValue("app-info", out var info)) settings.AppInfo = info;
+        settings.Save();
         cmd.TryGetValue("customer", out var customer);
         if (cmd.TryGetValue("connect", out var to))
         {
+            if (relay != null && settings.UseRelay && !relay.Online && relay.Error == null && ParseTarget(to, out _)?.Id.Length > 0)
+            {
+                waiting = cmd;
+                return;
+            }
             cmd.TryGetValue("password", out var pw);
             Connect(to, pw, customer);
             if (said.Text != "") ShowMain();
@@ -476,11 +496,10 @@ public class MainForm : Form
         Item(r.RequestId)?.Remove();
         requests.Items.Insert(0, new ListViewItem(new[]
         {
-            r.At.ToString("HH:mm"), (string.IsNullOrEmpty(r.Name) ? "" : r.Name + " • ") + Ltr(AppSettings.FormatId(r.Id)),
+            r.At.ToString("HH:mm"), (string.IsNullOrEmpty(r.Name) ? "" : r.Name + " • ") + AppSettings.FormatId(r.Id),
             r.Company, r.User, r.Phone, r.Message, "بانتظار من يستلمه",
         }) { Tag = r, ToolTipText = r.Message });
         ShowDevice();
-        if (!Visible) tray?.ShowBalloonTip(8000, "طلب دعم فني", (r.Company != "" ? r.Company + ": " : "") + r.Message, ToolTipIcon.Info);
     }
 
     /// <summary>The relay's TAKEN: an agent took a request. For the customer who asked, it is
@@ -517,7 +536,6 @@ public class MainForm : Form
         SayHelp("جارٍ استلام الطلب…", Theme.Muted);
         try
         {
-            if (relay == null) throw new InvalidOperationException("لا يوجد اتصال بخادم سنبلة الآن.");
             var device = await relay.TakeAsync(r.RequestId);
             Item(r.RequestId)?.Remove();
             SayHelp("", Theme.Muted);

@@ -221,7 +221,7 @@ public sealed class RelayServer : IDisposable
             }
         }
         Log("reg " + id + " ok" + (agent == null ? "" : ", agent " + agent));
-        c.ReceiveTimeout = 90_000;    // the copy sends PING every 25 s
+        c.ReceiveTimeout = 90_000;    // the copy sends PING every 25 s; PONG keeps its own read alive
         try
         {
             string l;
@@ -251,7 +251,7 @@ public sealed class RelayServer : IDisposable
         requests.TryGetValue(arg, out var r);
         switch (f[0])
         {
-            case "PING": break;
+            case "PING": dev.Send("PONG"); break;
             case "HELP":
                 if (lastHelp.TryGetValue(dev.Id, out var t) && DateTime.UtcNow - t < TimeSpan.FromMinutes(2))
                 {

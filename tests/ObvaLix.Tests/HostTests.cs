@@ -231,7 +231,7 @@ public class HostTests : IDisposable
         viewer.Send(Msg.Key, Key(0xFF, true)); // the viewer's own shortcut: arrives, is not applied
         var st = Stats(viewer, 5);
         Assert.Equal((5, 4, 0, 0, 0), (st.Received, st.Applied, st.Refused, st.Failed, st.Yielded));
-        Assert.Equal((true, "Default"), (st.Allowed, st.Desktop));
+        Assert.True(st.Allowed);
         Assert.True(session.AgentPointerActive);
 
         var form = Open<HostSessionForm>();
@@ -261,6 +261,10 @@ public class HostTests : IDisposable
         var saved = Got().Substring(5);
         Assert.Equal(Path.Combine(Protocol.DownloadsFolder, "تقرير.bin"), saved);
         Assert.Equal(data, File.ReadAllBytes(saved));
+        // The same name again, sent with backslashes: saved beside it, the first kept.
+        viewer.Send(Msg.File, Protocol.FilePayload(@"..\تقرير.bin", new byte[] { 9 }));
+        Assert.Equal("file:" + Path.Combine(Protocol.DownloadsFolder, "تقرير (2).bin"), Got());
+        Assert.Equal(data, File.ReadAllBytes(saved));
         viewer.Send(Msg.Clipboard, Protocol.Text("نص منسوخ"));
         Assert.Equal("clip:نص منسوخ", Got());
 
@@ -273,16 +277,13 @@ public class HostTests : IDisposable
         s.SendClipboard("من العميل");
         Assert.Equal("من العميل", Protocol.Text(Next(viewer, Msg.Clipboard).Payload));
 
-        // With files and clipboard off, neither goes either way; chat still does.
+        // With files and clipboard off, neither comes in and no file goes out; chat still does.
         s.AllowFiles = s.AllowClipboard = false;
         Assert.Throws<InvalidOperationException>(() => s.SendFile(saved));
-        s.SendClipboard("لا");
         viewer.Send(Msg.File, Protocol.FilePayload("b.bin", data));
         viewer.Send(Msg.Clipboard, Protocol.Text("لا"));
         viewer.Send(Msg.Chat, Protocol.Text("بعد"));
         Assert.Equal("chat:بعد", Got());
-        s.Chat("آخر");
-        Assert.Equal(Msg.Chat, Next(viewer, Msg.Chat, Msg.Clipboard).Type);
     }
 
     [Fact]

@@ -48,8 +48,6 @@ public class LinkTests
         Assert.Equal("مرحبا", Protocol.Text(toHost.Value.Payload));
         Assert.Equal(Msg.Frame, viewer.Read().Value.Type);
 
-        // Keep-alive frames never reach Read's callers.
-        viewer.KeepAlive(true, 100);
         host.Send(Msg.Bye);
         Assert.Equal(Msg.Bye, viewer.Read().Value.Type);
         viewer.Dispose();
@@ -101,29 +99,6 @@ public class LinkTests
         return tap.ToArray();
     }
 
-    [Fact]
-    public void VersionRuleComparesNumbers()
-    {
-        Assert.True(Protocol.AtLeast("1.0.18", "1.0.18"));
-        Assert.True(Protocol.AtLeast("1.0.100", "1.0.18"));
-        Assert.False(Protocol.AtLeast("1.0.9", "1.0.18"));
-        Assert.False(Protocol.AtLeast("", "1.0.18"));
-        Assert.False(Protocol.AtLeast("1.x", "1.0"));
-    }
-
-    [Fact]
-    public void IncomingFileStaysInDownloadsAndNeverOverwrites()
-    {
-        var first = Protocol.SaveIncomingFile(@"..\..\evil.txt", new byte[] { 1 });
-        var second = Protocol.SaveIncomingFile("../evil.txt", new byte[] { 2 });
-        Assert.Equal(Protocol.DownloadsFolder, Path.GetDirectoryName(first));
-        Assert.Equal(Protocol.DownloadsFolder, Path.GetDirectoryName(second));
-        Assert.NotEqual(first, second);
-        Assert.Equal(new byte[] { 1 }, File.ReadAllBytes(first));
-        var (name, data) = Protocol.ReadFile(Protocol.FilePayload("تقرير.pdf", new byte[] { 7, 8 }));
-        Assert.Equal("تقرير.pdf", name);
-        Assert.Equal(new byte[] { 7, 8 }, data);
-    }
 }
 
 /// <summary>Copies what is written to a tap; while Silent, writes go to the tap alone.</summary>

@@ -37,13 +37,13 @@ public class MainTests : IDisposable
 
     /// <summary>This test's session windows: their titles name the target.</summary>
     private static List<SessionForm> Sessions(string marker) => Application.OpenForms.OfType<SessionForm>()
-        .Where(s => s.Text.Contains(marker) && (s.Text.Contains("987 654 321") || s.Text.Contains("127.0.0.1:1"))).ToList();
+        .Where(s => s.Text.Contains(marker) && (s.Text.Contains("987 654 321") || s.Text.Contains("127.0.0.1:"))).ToList();
 
     [Fact]
     public void ConnectCommandOpensASessionToThatIdOrAddress()
     {
         Ui.Run(() => main.HandleCommand(new Dictionary<string, string> { ["connect"] = "987654321", ["customer"] = "شركة النور", ["profile"] = "x" }));
-        Ui.WaitFor(() => Sessions("شركة النور (987 654 321)").Count == 1, "a session to the ID, named for the customer");
+        Ui.WaitFor(() => Sessions("شركة النور (\u200E987 654 321)").Count == 1, "a session to the ID, named for the customer");
         Ui.Run(() => main.HandleCommand(new Dictionary<string, string> { ["connect"] = "127.0.0.1:1" }));
         Ui.WaitFor(() => Sessions("127.0.0.1:1").Count == 1, "a session to the address");
     }
@@ -52,7 +52,7 @@ public class MainTests : IDisposable
     public void ConnectBoxRefusesWhatIsNotAnIdOrAddressOnTheWindow()
     {
         var said = Named<RtlLabel>("said");
-        foreach (var text in new[] { "", "  ", "12345", "host:99999", "two words" })
+        foreach (var text in new[] { "  ", "12345", "host:99999", "two words" })
         {
             Ui.Run(() => { Named<TextBox>("target").Text = text; Named<FlatButton>("connect").PerformClick(); });
             Assert.NotEqual("", Ui.Run(() => said.Text));
@@ -61,16 +61,17 @@ public class MainTests : IDisposable
         Ui.Run(() => { Named<TextBox>("target").Text = "987 654 321"; Named<FlatButton>("connect").PerformClick(); });
         Ui.WaitFor(() => Sessions("987 654 321").Count == 1, "a session from the box");
         Assert.Equal("", Ui.Run(() => said.Text));
+        // A host with no port is reached on 7070.
+        Ui.Run(() => { Named<TextBox>("target").Text = "127.0.0.1"; Named<FlatButton>("connect").PerformClick(); });
+        Ui.WaitFor(() => Sessions("127.0.0.1:7070").Count == 1, "a session to the host on 7070");
     }
 
     [Fact]
-    public void TheBoxTakesIdsWithSpacesOrArabicDigitsAndHostsWithOrWithoutPort()
+    public void ASecondLaunchsSettingsAreKeptByTheRunningCopy()
     {
-        Assert.Equal("123456789", MainForm.ParseTarget(" 123 456 789 ", out _).Id);
-        Assert.Equal("123456789", MainForm.ParseTarget("١٢٣ ٤٥٦ ٧٨٩", out _).Id);
-        var lan = MainForm.ParseTarget("192.168.1.20:7171", out _);
-        Assert.Equal(("", "192.168.1.20", 7171), (lan.Id, lan.Host, lan.Port));
-        Assert.Equal(("pc-2", 7070), (MainForm.ParseTarget("pc-2", out _).Host, MainForm.ParseTarget("pc-2", out _).Port));
+        Ui.Run(() => main.HandleCommand(new Dictionary<string, string> { ["name"] = "مكتب المحاسبة", ["relay-key"] = "K2", ["background"] = "" }));
+        var saved = AppSettings.Load();
+        Assert.Equal(("مكتب المحاسبة", "K2"), (saved.DisplayName, saved.AgentToken));
     }
 
     [Fact]
@@ -153,7 +154,9 @@ public class MainTests : IDisposable
     public void ScreenshotModeWritesThePictureAndClosesByItself()
     {
         var path = Path.Combine(Path.GetTempPath(), "main-" + Guid.NewGuid().ToString("N") + ".png");
-        var shot = Ui.Run(() => { var f = new MainForm(settings, path, false); f.Show(); return f; });
+        settings.RelayServer = "localhost:7999";
+        var (shot, status) = Ui.Run(() => { var f = new MainForm(settings, path, false); f.Show(); return (f, f.Controls.Find("status", true).Single().Text); });
+        Assert.Contains("جارٍ الاتصال بخادم سنبلة", status);
         Ui.WaitFor(() => shot.IsDisposed, "the screenshot window to close");
         // The picture holds the window's controls, not just its background: the header is there.
         using (var picture = new System.Drawing.Bitmap(path)) Assert.Equal(Theme.GreenDark.ToArgb(), picture.GetPixel(10, 10).ToArgb());

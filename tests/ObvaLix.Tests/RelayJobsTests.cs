@@ -60,16 +60,25 @@ public class RelayJobsTests : IDisposable
         var hostSettings = Settings("rhost");
         hostSettings.UnattendedPassword = "secret-123";
         Online(hostSettings, out _);
+        // --connect given before the relay client has answered (here, before it starts) waits
+        // until the relay knows this copy.
         var viewerSettings = Settings("rview");
-        Online(viewerSettings, out _);
-
-        var error = Assert.ThrowsAny<InvalidOperationException>(() => RelayClient.ConnectAsync(viewerSettings, "100000001").GetAwaiter().GetResult());
-        Assert.Contains("لا يوجد جهاز بهذا الرقم", error.Message);
-
-        Ui.Run(() => new SessionForm(viewerSettings, new RecentEntry { Id = hostSettings.Id }, "secret-123", null).Show());
+        var (main, openAtOnce) = Ui.Run(() =>
+        {
+            var f = new MainForm(viewerSettings, null, false);
+            f.HandleCommand(new Dictionary<string, string> { ["connect"] = hostSettings.Id, ["password"] = "secret-123" });
+            var opened = Application.OpenForms.OfType<SessionForm>().Any();
+            f.Show();
+            return (f, opened);
+        });
+        cleanup.Add(() => Ui.Run(() => { viewerSettings.KeepRunningInTray = false; main.Close(); }));
+        Assert.False(openAtOnce);
         Ui.WaitFor(() => Application.OpenForms.OfType<HostSessionForm>().Any(), "the host's session window");
         Ui.WaitFor(() => SessionLog.All.Any(r => r.Outgoing && r.PeerId == hostSettings.Id && r.ViaServer && r.Unattended), "the viewer's log record, via the relay");
         Ui.WaitFor(() => SessionLog.All.Any(r => !r.Outgoing && r.PeerId == viewerSettings.Id && r.ViaServer), "the host's log record, via the relay");
+
+        var error = Assert.ThrowsAny<InvalidOperationException>(() => RelayClient.ConnectAsync(viewerSettings, "100000001").GetAwaiter().GetResult());
+        Assert.Contains("لا يوجد جهاز بهذا الرقم", error.Message);
     }
 
     [Fact]

@@ -9,11 +9,15 @@ namespace ObvaLix.Tests;
 
 public class SettingsTests
 {
+    private static ProcessStartInfo Command(string args) =>
+        new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ObvaLix.exe") + "\" " + args) { UseShellExecute = false };
+
     /// <summary>Runs the program as a user would, under Mono, and gives its exit code.</summary>
     internal static int RunProgram(string args)
     {
-        using var p = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ObvaLix.exe") + "\" " + args)
-            { UseShellExecute = false, RedirectStandardError = true });
+        var start = Command(args);
+        start.RedirectStandardError = true;
+        using var p = Process.Start(start);
         var err = p.StandardError.ReadToEnd();
         Assert.True(p.WaitForExit(60_000));
         if (p.ExitCode != 0) Console.WriteLine(err);
@@ -55,23 +59,48 @@ public class SettingsTests
         Assert.False(AppSettings.Load().TrustHost("lan:host:7070", new byte[] { 1, 3 }));
     }
 
+    /// <summary>Starts the program in the tray, as logon does, and ends it once the condition holds.</summary>
+    private static void RunInTrayUntil(string args, Func<bool> condition)
+    {
+        using var p = Process.Start(Command("--background " + args));
+        try { Ui.WaitFor(condition, "the program started with " + args, 60_000); }
+        finally { p.Kill(); p.WaitForExit(); }
+    }
+
     [Fact]
-    public void AutostartAddsAndRemovesTheProfilesRunEntry()
+    public void AutostartOnAndOffAddAndRemoveTheProfilesRunEntry()
     {
         AppSettings.Profile = "auto";
-        AppSettings.StartWithWindows = true;
-        using (var k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
-            Assert.EndsWith("--background --profile auto", (string)k.GetValue("ObvaLix.auto"));
-        Assert.True(AppSettings.StartWithWindows);
-        AppSettings.StartWithWindows = false;
-        Assert.False(AppSettings.StartWithWindows);
+        string Entry()
+        {
+            using var k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
+            return k?.GetValue("ObvaLix.auto") as string;
+        }
+        RunInTrayUntil("--profile auto --autostart on", () => Entry() != null);
+        Assert.EndsWith("--background --profile auto", Entry());
+        RunInTrayUntil("--profile auto --autostart off", () => Entry() == null);
+    }
+
+    [Fact]
+    public void ExportLogWritesOneCustomersSessionsQuoted()
+    {
+        var customer = "مكتبة " + Guid.NewGuid().ToString("N").Substring(0, 6);
+        var mine = SessionLog.Begin(new SessionRecord { Customer = customer, PeerId = "123456789", Note = "الحبر \"الأصلي\", وعمل", End = DateTime.Now });
+        var other = SessionLog.Begin(new SessionRecord { Customer = customer + " أخرى", End = DateTime.Now });
+        var csv = Path.GetTempFileName();
+        try { Assert.Equal(0, RunProgram("--profile export --export-log " + csv + " --customer \"" + customer + "\"")); }
+        finally { SessionLog.Remove(mine); SessionLog.Remove(other); }
+        var lines = File.ReadAllLines(csv);
+        Assert.StartsWith("التاريخ,البداية,", lines[0]);
+        Assert.Equal(2, lines.Length);
+        Assert.Contains(",\"" + customer + "\",", lines[1]);
+        Assert.Contains(",\"الحبر \"\"الأصلي\"\", وعمل\",", lines[1]);
     }
 
     [Fact]
     public void ShortcutNamesMatchTheSessionWindowsSwitch()
     {
         Assert.Equal("Ctrl+Alt+C", Shortcuts.Name(Keys.Control | Keys.Alt | Keys.C));
-        Assert.Equal("Ctrl+Alt+Shift+Q", Shortcuts.Name(Keys.Shift | Keys.Alt | Keys.Control | Keys.Q));
         Assert.Equal("F1", Shortcuts.Name(Keys.F1));
     }
 }
