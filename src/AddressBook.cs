@@ -128,6 +128,7 @@ namespace ObvaLix
         private List<BookEntry> entries = new List<BookEntry>();
         private bool again;
         private bool wasOnline;
+        private string failure;
 
         /// <summary>طريقة التنفيذ على خيط الواجهة (تُعيَّن من النافذة الرئيسية قبل التشغيل).</summary>
         public Action<Action> Post { get; set; } = a => a();
@@ -166,7 +167,7 @@ namespace ObvaLix
             if (!Available) return "الدفتر لأجهزة فريق الدعم فقط: أضف «مفتاح فريق الدعم» في الإعدادات.";
             if (relay?.Online != true || string.IsNullOrEmpty(relay.AgentName))
                 return "غير متصل بخادم سنبلة: التغييرات محفوظة على هذا الجهاز وتُرفع عند الاتصال.";
-            return Synced ? "متزامن مع حسابك (" + relay.AgentName + ") • مشفّر" : "جارٍ المزامنة…";
+            return Synced ? "متزامن مع حسابك (" + relay.AgentName + ") • مشفّر" : failure ?? "جارٍ المزامنة…";
         }
 
         /// <summary>تغيّر مفتاح فريق الدعم في الإعدادات: الدفتر مشفّر بمفتاح آخر، فيبدأ من جديد من مزامنة الحساب الجديد، ولا يُرفع أبداً بمفتاح لا يعرفه الخادم.</summary>
@@ -271,16 +272,19 @@ namespace ObvaLix
             if (!await gate.WaitAsync(0)) { again = true; return; }
             try
             {
+                failure = null;
                 do
                 {
                     again = false;
                     for (int attempt = 0; attempt < 3; attempt++)
                     {
                         (int v, string blob) = await relay.BookGetAsync();
-                        // A remote blob that will not open under the current key is treated as
-                        // empty, so local entries overwrite it on upload.
-                        var remote = !string.IsNullOrEmpty(blob) ? BookCrypto.Open(blob, key) ?? new BookData() : new BookData();
-                        List<BookEntry> merged; lock (sync) merged = entries = BookCrypto.Merge(entries, remote.Entries);
+                        // A remote blob that will not open under the current key ends the sync, so
+                        // the team's book on the server is never overwritten.
+                        var remote = !string.IsNullOrEmpty(blob) ? BookCrypto.Open(blob, key) ?? throw new InvalidDataException("لا يُفتح دفتر الخادم بمفتاح فريق الدعم في الإعدادات.") : new BookData();
+                        // The merged list is copied, so Save and Delete can change entries while it
+                        // is compared and sealed.
+                        List<BookEntry> merged; lock (sync) merged = (entries = BookCrypto.Merge(entries, remote.Entries)).ToList();
                         settings.BookVersion = v;
                         SaveLocal();
                         // Nothing is uploaded when the merge adds nothing to the server copy, or
@@ -308,10 +312,12 @@ namespace ObvaLix
                     Changed?.Invoke();
                 } while (again);
             }
-            catch { Synced = false; }
+            catch (Exception ex) { Synced = false; failure = "تعذّرت المزامنة: " + ex.Message; }
             finally
             {
                 gate.Release();
+                // A request that came after the loop's last check runs now.
+                if (again) SyncAsync();
                 Status = Explain();
                 Changed?.Invoke();
             }

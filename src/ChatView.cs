@@ -495,9 +495,8 @@ public class ChatView : Control
 
     protected override void OnMouseWheel(MouseEventArgs e)
     {
-        // Delta is divided in whole notches, so each 120 scrolls K(60) and a remainder under 120
-        // is dropped.
-        ScrollTo(scroll - e.Delta / 120 * K(60f));
+        // Each notch of 120 scrolls K(60); a touchpad's smaller deltas scroll their share of it.
+        ScrollTo(scroll - e.Delta * K(60f) / 120);
         base.OnMouseWheel(e);
     }
 

@@ -66,9 +66,9 @@ namespace ObvaLix
                 {
                     if (items == null)
                     {
-                        // An unreadable or missing file gives an empty list, which the next save
-                        // writes over.
-                        try { items = File.Exists(FilePath) ? JsonConvert.DeserializeObject<List<SessionRecord>>(File.ReadAllText(FilePath)) : null; } catch { }
+                        // A missing file gives an empty list. A file that cannot be read makes the
+                        // log read-only for this run, so no save writes over the history it holds.
+                        try { items = File.Exists(FilePath) ? JsonConvert.DeserializeObject<List<SessionRecord>>(File.ReadAllText(FilePath)) : null; } catch { ReadOnly = true; }
                         if (items == null) items = new List<SessionRecord>();
                         // Sessions still open at load time are closed with zero duration.
                         foreach (SessionRecord r in items.Where(r => r.End == null)) r.End = r.Start;

@@ -309,13 +309,20 @@ internal static class Native
         var hDesk = OpenInputDesktop(0, false, DESKTOP_ALL);
         if (hDesk == IntPtr.Zero) return false;
         // The handle stays open once the switch succeeds, because the thread is now using that
-        // desktop.
-        if (SetThreadDesktop(hDesk)) return true;
+        // desktop; the one it used before is closed.
+        if (SetThreadDesktop(hDesk))
+        {
+            if (followed != 0) CloseDesktop(followed);
+            followed = hDesk;
+            return true;
+        }
         // SetThreadDesktop fails while the thread owns windows or hooks on its current desktop,
         // and the thread then stays where it was.
         CloseDesktop(hDesk);
         return false;
     }
+    /// <summary>The desktop handle that FollowInputDesktop last gave this thread.</summary>
+    [ThreadStatic] static nint followed;
     [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     static extern bool GetUserObjectInformation(nint obj, int index, StringBuilder info, int length, out int needed);
     const int UOI_NAME = 2;

@@ -71,7 +71,8 @@ internal static class Program
             quietSettings.ReadOnly = true;
             SessionLog.ReadOnly = true;
             // The form gets an absolute path, because the working directory may change.
-            Application.Run(new MainForm(quietSettings, Path.GetFullPath(shot), false));
+            shot = Path.GetFullPath(shot);
+            Application.Run(new MainForm(quietSettings, shot, false));
             // The result is judged only by whether the file exists afterwards.
             return File.Exists(shot) ? 0 : 1;
         }

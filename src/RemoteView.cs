@@ -162,7 +162,8 @@ namespace ObvaLix
                             Rectangle at = d.Item1; Bitmap part = d.Item2;
                             // The source is cut to the smaller of the part and its target, so a
                             // part never stretches to fill a larger slot.
-                            g.DrawImage(part, at, new Rectangle(0, 0, Math.Min(part.Width, at.Width), Math.Min(part.Height, at.Height)), GraphicsUnit.Pixel);
+                            Rectangle source = new Rectangle(0, 0, Math.Min(part.Width, at.Width), Math.Min(part.Height, at.Height));
+                            g.DrawImage(part, new Rectangle(at.Location, source.Size), source, GraphicsUnit.Pixel);
                             // Dirty areas build up as one union until PaintPending takes them.
                             pending = pending.IsEmpty ? at : Rectangle.Union(pending, at);
                         }

@@ -74,9 +74,9 @@ public static class TileFrame
             // if the data runs out early.
             if (len is < 0 || len > p.Length) throw new InvalidDataException("bad part");
             // Every part must lie inside the image size it declared; the screen size itself is not
-            // checked.
+            // checked. The ends are summed as long, so a huge width or height cannot wrap around.
             if (rect.X < 0 || rect.Y < 0 || rect.Width <= 0 || rect.Height <= 0
-                || rect.Right > image.Width || rect.Bottom > image.Height)
+                || (long)rect.X + rect.Width > image.Width || (long)rect.Y + rect.Height > image.Height)
                 throw new InvalidDataException("part outside the picture");
             parts.Add((rect, r.ReadBytes(len)));
         }

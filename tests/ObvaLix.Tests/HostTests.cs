@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -135,6 +137,8 @@ public class HostTests : IDisposable
         Assert.Equal(bounds.Size, image);
         Assert.NotEmpty(parts);
         Assert.True(parts.Sum(p => p.Item1.Width * p.Item1.Height) < bounds.Width * bounds.Height);
+        // A part whose width runs past the integer range is outside the picture too.
+        Assert.Throws<InvalidDataException>(() => TileFrame.Read(TileFrame.Write(bounds.Size, image, [(new Rectangle(8, 0, int.MaxValue, 8), new byte[1])])));
 
         // The agent ends it: the host's window closes.
         viewer.Send(Msg.Bye);
@@ -284,7 +288,31 @@ public class HostTests : IDisposable
         viewer.Send(Msg.Clipboard, Protocol.Text("لا"));
         viewer.Send(Msg.Chat, Protocol.Text("بعد"));
         Assert.Equal("chat:بعد", Got());
+
+        // A long chat scrolls by a touchpad's wheel steps, smaller than a notch.
+        var form = Open<HostSessionForm>();
+        var (before, after) = Ui.Run(() =>
+        {
+            var panel = (ChatPanel)Descendants(form).Single(c => c is ChatPanel);
+            var chat = Descendants(panel).OfType<ChatView>().Single();
+            for (var i = 0; i < 20; i++) panel.AddMessage("الفني", "سطر " + i, false);
+            string Picture()
+            {
+                using var b = new Bitmap(chat.Width, chat.Height);
+                chat.DrawToBitmap(b, new Rectangle(Point.Empty, b.Size));
+                using var png = new MemoryStream();
+                b.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                return Convert.ToBase64String(png.ToArray());
+            }
+            var first = Picture();
+            typeof(Control).GetMethod("OnMouseWheel", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(chat, [new MouseEventArgs(MouseButtons.None, 0, 0, 0, 40)]);
+            return (first, Picture());
+        });
+        Assert.NotEqual(before, after);
     }
+
+    private static IEnumerable<Control> Descendants(Control c) => c.Controls.Cast<Control>().SelectMany(x => Descendants(x).Prepend(x));
 
     [Fact]
     public void LanPortFollowsTheSetting()

@@ -106,7 +106,8 @@ public class RelayJobsTests : IDisposable
     public void AgentsOfOneKeySeeEachOthersAddressBookChanges()
     {
         var first = Settings("rbook1", AgentKey);
-        var firstBook = new AddressBook(first, Online(first, out _));
+        var firstRelay = Online(first, out _);
+        var firstBook = new AddressBook(first, firstRelay);
         var second = Settings("rbook2", AgentKey);
         var secondBook = new AddressBook(second, Online(second, out _));
 
@@ -114,5 +115,13 @@ public class RelayJobsTests : IDisposable
         Ui.WaitFor(() => secondBook.Entries.Any(e => e.Name == "مكتبة الرازي" && e.Password == "pw"), "the entry at the second agent");
         secondBook.Delete(secondBook.Entries.Single());
         Ui.WaitFor(() => firstBook.Entries.Count == 0, "the deletion at the first agent");
+
+        // A server book that this key does not open is never written over; the status says so.
+        var (rev, _) = firstRelay.BookGetAsync().GetAwaiter().GetResult();
+        var foreign = BookCrypto.Seal(new BookData { Entries = { new BookEntry { Name = "عميل آخر" } } }, BookCrypto.KeyFor("team-key-2"));
+        Assert.True(firstRelay.BookPutAsync(rev, foreign).GetAwaiter().GetResult() > rev);
+        secondBook.Save(new BookEntry { Name = "مكتبة ابن سينا", DeviceId = "987654321" });
+        Ui.WaitFor(() => secondBook.Status.StartsWith("تعذّرت المزامنة"), "the sync refused at the second agent");
+        Assert.Equal(foreign, firstRelay.BookGetAsync().GetAwaiter().GetResult().Blob);
     }
 }

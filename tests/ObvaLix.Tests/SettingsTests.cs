@@ -98,6 +98,30 @@ public class SettingsTests
     }
 
     [Fact]
+    public void ALogThatCannotBeReadIsNotWrittenOver()
+    {
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ObvaLix", "sessions.json");
+        var kept = File.Exists(file) ? File.ReadAllText(file) : null;
+        const string damaged = "[ { \"PeerId\": \"123456789\", \"Note\": \"طابعة";
+        Directory.CreateDirectory(Path.GetDirectoryName(file));
+        File.WriteAllText(file, damaged);
+        // A fresh start, with the log not yet loaded, in a domain of its own.
+        var fresh = AppDomain.CreateDomain("fresh", null, AppDomain.CurrentDomain.SetupInformation);
+        try
+        {
+            fresh.DoCallBack(BeginASession);
+            Assert.Equal(damaged, File.ReadAllText(file));
+        }
+        finally
+        {
+            AppDomain.Unload(fresh);
+            if (kept != null) File.WriteAllText(file, kept); else File.Delete(file);
+        }
+    }
+
+    private static void BeginASession() => SessionLog.Begin(new SessionRecord { PeerId = "987654321" });
+
+    [Fact]
     public void ShortcutNamesMatchTheSessionWindowsSwitch()
     {
         Assert.Equal("Ctrl+Alt+C", Shortcuts.Name(Keys.Control | Keys.Alt | Keys.C));
