@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -293,8 +292,8 @@ public class HostTests : IDisposable
         var form = Open<HostSessionForm>();
         var (before, after) = Ui.Run(() =>
         {
-            var panel = (ChatPanel)Descendants(form).Single(c => c is ChatPanel);
-            var chat = Descendants(panel).OfType<ChatView>().Single();
+            var panel = MainTests.Find<ChatPanel>(form, _ => true).Single();
+            var chat = MainTests.Find<ChatView>(panel, _ => true).Single();
             for (var i = 0; i < 20; i++) panel.AddMessage("الفني", "سطر " + i, false);
             string Picture()
             {
@@ -311,8 +310,6 @@ public class HostTests : IDisposable
         });
         Assert.NotEqual(before, after);
     }
-
-    private static IEnumerable<Control> Descendants(Control c) => c.Controls.Cast<Control>().SelectMany(x => Descendants(x).Prepend(x));
 
     [Fact]
     public void LanPortFollowsTheSetting()

@@ -30,7 +30,7 @@ public class MainTests : IDisposable
         main.Close();
     });
 
-    private static IEnumerable<T> Find<T>(Control root, Func<T, bool> match) where T : Control =>
+    internal static IEnumerable<T> Find<T>(Control root, Func<T, bool> match) where T : Control =>
         root.Controls.Cast<Control>().SelectMany(c => (c is T t && match(t) ? new[] { t } : new T[0]).Concat(Find(c, match)));
 
     private T Named<T>(string name) where T : Control => (T)main.Controls.Find(name, true).Single();
