@@ -33,16 +33,16 @@ public class AcceptForm : Form
         var head = new Panel { Dock = DockStyle.Top, Height = 84, BackColor = Theme.GreenDark };
         head.Paint += (_, e) =>
         {
-            int Mm(float v) => Theme.S(head, v);
+            int S(float v) => Theme.S(head, v);
             // logo at the right edge of the banner, text to its left
-            int lx = head.Width - Mm(64), ly = Mm(18), ls = Mm(46);
+            int lx = head.Width - S(64), ly = S(18), ls = S(46);
             Theme.DrawLogo(e.Graphics, new RectangleF(lx, ly, ls, ls));
             var rtl = TextFormatFlags.Right | TextFormatFlags.RightToLeft | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis;
             using var big = Theme.F(13, FontStyle.Bold);
             using var sm = Theme.F(9.5f);
             string who = verified ? "فريق رافد التقني" : (string.IsNullOrEmpty(hello.Name) ? "جهاز غير معروف" : "جهاز باسم «" + hello.Name + "»");
-            TextRenderer.DrawText(e.Graphics, who, big, new Rectangle(Mm(16), Mm(12), head.Width - Mm(96), Mm(30)), Color.White, rtl);
-            TextRenderer.DrawText(e.Graphics, "يريد الاتصال بجهازك • " + AppSettings.FormatId(hello.Id), sm, new Rectangle(Mm(16), Mm(44), head.Width - Mm(96), Mm(24)), Color.FromArgb(200, 230, 212), rtl);
+            TextRenderer.DrawText(e.Graphics, who, big, new Rectangle(S(16), S(12), head.Width - S(96), S(30)), Color.White, rtl);
+            TextRenderer.DrawText(e.Graphics, "يريد الاتصال بجهازك • " + AppSettings.FormatId(hello.Id), sm, new Rectangle(S(16), S(44), head.Width - S(96), S(24)), Color.FromArgb(200, 230, 212), rtl);
         };
         int from = 94;
         var top = new Panel { Location = new Point(20, from), Size = new Size(400, hdrH), BackColor = verified ? Theme.GreenLight : Color.FromArgb(255, 243, 214) };

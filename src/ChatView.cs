@@ -371,8 +371,7 @@ public class ChatView : Control
         var textRight = icon.X - K(10f);
         var lf = TextFormatFlags.RightToLeft | TextFormatFlags.Right | TextFormatFlags.NoPrefix |
                  TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine;
-        var tl = new Rectangle(r.X + K(12f), r.Y + K(13f), textRight - (r.X + K(12f)), K(22f));
-        TextRenderer.DrawText(g, c.Name, fileFont, tl, Theme.Text, lf);
+        TextRenderer.DrawText(g, c.Name, fileFont, new Rectangle(r.X + K(12f), r.Y + K(13f), textRight - (r.X + K(12f)), K(22f)), Theme.Text, lf);
         var sc = c.State switch
         {
             FileState.Offered => Theme.GoldDark,

@@ -33,8 +33,7 @@ namespace ObvaLix
             head.Paint += (a, e) =>
             {
                 int S(float v) => Theme.S(head, v);
-                int lw = S(36), lh = S(50);
-                Theme.DrawLogo(e.Graphics, new RectangleF(head.Width - S(56), S(16), lw, lh));
+                Theme.DrawLogo(e.Graphics, new RectangleF(head.Width - S(56), S(16), S(36), S(50)));
                 var right = TextFormatFlags.Right | TextFormatFlags.RightToLeft | TextFormatFlags.SingleLine;
                 using (var ft = Theme.F(13f, FontStyle.Bold))
                     TextRenderer.DrawText(e.Graphics, "طلب دعم فني",

@@ -396,7 +396,7 @@ internal static class Native
         return Send(new()
         {
             type = INPUT_KEYBOARD,
-            u = new() { ki = new() { wVk = (ushort)vk, dwFlags = (uint)flags } },
+            u = new() { ki = new() { wVk = (ushort)vk, dwFlags = flags } },
         });
     }
 }

@@ -37,15 +37,15 @@ internal static class Program
 
         // A newer installed copy takes over - but only when this copy's own folder cannot be
         // written by this user.
-        var firstLaunch = string.IsNullOrEmpty(AppSettings.Profile) ? Updater.NewerInstalledCopy() : null;
-        if (firstLaunch is not null && Updater.OwnFolderReadOnly())
+        var newerCopy = string.IsNullOrEmpty(AppSettings.Profile) ? Updater.NewerInstalledCopy() : null;
+        if (newerCopy is not null && Updater.OwnFolderReadOnly())
         {
             try
             {
                 // The arguments are quoted again so that values with spaces reach the other copy
                 // unchanged.
-                var args2 = string.Join(" ", args.Select(Updater.Quote));
-                using var other = Process.Start(new ProcessStartInfo(firstLaunch, args2) { UseShellExecute = false });
+                var quotedArgs = string.Join(" ", args.Select(Updater.Quote));
+                using var other = Process.Start(new ProcessStartInfo(newerCopy, quotedArgs) { UseShellExecute = false });
                 if (cmd.ContainsKey("write-id") || cmd.ContainsKey("export-log"))
                 {
                     // The caller reads the result once this process exits, so wait for the copy

@@ -310,8 +310,8 @@ namespace ObvaLix
             catch { }
         }
 
-        /// يرسل طلب الدعم إلى خادم سنبلة ويعود برمزه ورقمه
-        public async Task<(string Code, int Req)> SendHelpAsync(HelpPayload help)
+        /// يرسل طلب الدعم إلى خادم سنبلة ويعود برقمه وعدد الموظفين المتصلين
+        public async Task<(string RequestId, int AgentsOnline)> SendHelpAsync(HelpPayload help)
         {
             if (!Online)
                 throw new InvalidOperationException("لا يوجد اتصال بخادم سنبلة الآن. تأكد من الإنترنت ثم حاول مرة أخرى.");
@@ -324,9 +324,9 @@ namespace ObvaLix
                 ? tcs.Task.Result : null;
             if (reply != null && reply.StartsWith("HELPOK|"))
             {
-                var f = reply.Split('|');    // HELPOK|رمز الدخول|رقم الطلب
-                // A request number that fails to parse becomes 0.
-                return (f[1], int.TryParse(f[2], out var req) ? req : 0);
+                var f = reply.Split('|');    // HELPOK|رقم الطلب|عدد الموظفين المتصلين
+                // A count that fails to parse becomes 0.
+                return (f[1], int.TryParse(f[2], out var agentsOnline) ? agentsOnline : 0);
             }
             throw new InvalidOperationException(
                 reply == "HELPFAIL|busy"
